@@ -98,16 +98,16 @@ namespace OrbGuider
                 XmlNodeList displayNameNodes = channel.SelectNodes("display-name");
                 foreach (XmlNode displayName in displayNameNodes)
                 {
-                    string innerTest = displayName.InnerText;
+                    string innerText = displayName.InnerText;
                     // A display name ending in ":-" carries a provider token after its last space,
                     // and that token is used as the config lineup key.
-                    if (innerTest.EndsWith(":-"))
+                    if (innerText.EndsWith(":-"))
                     {
-                        int lastSpace = innerTest.LastIndexOf(' ');
+                        int lastSpace = innerText.LastIndexOf(' ');
                         if (lastSpace != -1)
                         {
-                            string provider = innerTest.Substring(lastSpace+1);
-                            string originalDisplayName = innerTest.Substring(0, lastSpace); ;
+                            string provider = innerText.Substring(lastSpace+1);
+                            string originalDisplayName = innerText.Substring(0, lastSpace); ;
                             if (!channelProviders.ContainsKey(provider))
                             {
                                channelProviders.Add(provider, new Dictionary<int, Channel>());
@@ -125,12 +125,12 @@ namespace OrbGuider
                     // The first word is taken as the old channel number, e.g. "12 KXYZ" with
                     // virtual number 7 becomes "7 KXYZ". Replace swaps every occurrence of that
                     // word, not only the leading one.
-                    int firstSpace = innerTest.IndexOf(' ');
+                    int firstSpace = innerText.IndexOf(' ');
                     if (firstSpace != -1)
                     {
-                        innerTest = innerTest.Substring(0, firstSpace);
+                        innerText = innerText.Substring(0, firstSpace);
                     }
-                    displayName.InnerText = displayName.InnerText.Replace(innerTest, virtualNumber);
+                    displayName.InnerText = displayName.InnerText.Replace(innerText, virtualNumber);
                 }
             }
         }
