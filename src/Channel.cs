@@ -51,14 +51,14 @@ namespace OrbGuider
             set { _found = value; }
         }
 
-        string _orginalDisplayName;
+        string _originalDisplayName;
         /// <summary>
         /// Stays null unless a provider display name was recorded for this channel.
         /// </summary>
         public string OriginalDisplayName
         {
-            get { return _orginalDisplayName; }
-            set { _orginalDisplayName = value; }
+            get { return _originalDisplayName; }
+            set { _originalDisplayName = value; }
         }
     }
 }
