@@ -107,7 +107,7 @@ namespace OrbGuider
                         if (lastSpace != -1)
                         {
                             string provider = innerText.Substring(lastSpace+1);
-                            string originalDisplayName = innerText.Substring(0, lastSpace); ;
+                            string originalDisplayName = innerText.Substring(0, lastSpace);
                             if (!channelProviders.ContainsKey(provider))
                             {
                                channelProviders.Add(provider, new Dictionary<int, Channel>());
