@@ -112,13 +112,13 @@ namespace OrbGuider
                             {
                                channelProviders.Add(provider, new Dictionary<int, Channel>());
                             }
-                            Dictionary<int, Channel> providers = channelProviders[provider];
+                            Dictionary<int, Channel> providerChannels = channelProviders[provider];
                             // The first channel seen with a given virtual number wins for that
                             // provider; later ones are not recorded.
-                            if (!providers.ContainsKey(channelLineUp[id].VirtualNumber))
+                            if (!providerChannels.ContainsKey(channelLineUp[id].VirtualNumber))
                             {
                                 channelLineUp[id].OriginalDisplayName = originalDisplayName;
-                                providers.Add(channelLineUp[id].VirtualNumber, channelLineUp[id]);
+                                providerChannels.Add(channelLineUp[id].VirtualNumber, channelLineUp[id]);
                             }
                         }
                     }
